@@ -58,7 +58,7 @@ public static class LinodeErrors
         };
     }
 
-    public static PanelRefusalReason ToRefusal(LinodeFailure failure)
+    public static PanelRefusalReason ToRefusal(this LinodeFailure failure)
         => failure switch
         {
             LinodeFailure.AccessDenied => PanelRefusalReason.PermissionDenied,

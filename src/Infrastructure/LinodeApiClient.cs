@@ -326,7 +326,7 @@ internal sealed class LinodeApiClient : ILinodeApi
             instance.Label,
             instance.ImageId,
             instance.RootPassword.Value,
-            SshPublicKey: instance.SshPublicKey is { } key ? new[] { key } : null,
+            AuthorizedKeys: instance.SshPublicKey is { } key ? new[] { key } : null,
             Tags: new[] { LinodeTags.ForService(instance.ServiceId) },
             BackupsEnabled: instance.Options.BackupsEnabled,
             Booted: instance.Options.Booted);
@@ -393,7 +393,7 @@ internal sealed class LinodeApiClient : ILinodeApi
         CancellationToken ct)
     {
         // GrowDisks is always true, so the resize is asked to allow disk resizing as well.
-        LinodeResizeWire wire = new(planId, AllowManualDiskResize: GrowDisks);
+        LinodeResizeWire wire = new(planId, AllowAutoDiskResize: GrowDisks);
         LinodeCall call = LinodeCall.Post("resize", LinodePaths.InstanceAction(id, "resize"), wire);
 
         LinodeResult sent = await _sender.SendAsync(call, ct);

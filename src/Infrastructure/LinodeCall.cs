@@ -28,6 +28,9 @@ internal sealed record LinodeCall(
         IReadOnlyList<KeyValuePair<string, string>> query
     ) => new(HttpMethod.Get, operation, path, query, null, null);
 
+    public static LinodeCall Get(string operation, string path) =>
+        Get(operation, path, Array.Empty<KeyValuePair<string, string>>());
+
     /// <summary>
     /// The filter is serialized here but travels as the X-Filter header, not in the query string.
     /// </summary>

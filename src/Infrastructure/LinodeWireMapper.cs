@@ -29,15 +29,15 @@ internal static class LinodeWireMapper
             Id: id,
             Label: wire.Label ?? string.Empty,
             Status: LinodeInstanceStatuses.Parse(wire.Status),
-            Type: wire.Type,
+            PlanId: wire.Type,
             Region: wire.Region ?? string.Empty,
             Tags: wire.Tags ?? [],
-            Ipv4: LinodeAddresses.Ipv4From(wire.Ipv4),
-            Ipv6: LinodeAddresses.Ipv6From(wire.Ipv6),
-            Memory: LinodeSizes.FromMegabytes(wire.Specs?.Memory),
-            Disk: LinodeSizes.FromMegabytes(wire.Specs?.Disk),
-            Transfer: LinodeSizes.FromGigabytes(wire.Specs?.Transfer),
-            VcpuCount: wire.Specs?.Vcpus);
+            Ipv4Address: LinodeAddresses.Ipv4From(wire.Ipv4),
+            Ipv6Address: LinodeAddresses.Ipv6From(wire.Ipv6),
+            MemoryBytes: LinodeSizes.FromMegabytes(wire.Specs?.Memory),
+            DiskBytes: LinodeSizes.FromMegabytes(wire.Specs?.Disk),
+            BandwidthBytes: LinodeSizes.FromGigabytes(wire.Specs?.Transfer),
+            Vcpus: wire.Specs?.Vcpus);
     }
 
     /// <summary>Reads the series and the quota out as domain metrics.</summary>
@@ -49,7 +49,7 @@ internal static class LinodeWireMapper
         long? transferUsed = transfer.Used is >= 0 ? transfer.Used : null;
         // Holds the second number of the last two-number sample, and nothing when no sample has
         // exactly two.
-        return new LinodeMetrics(CpuPercent: cpu?[1], TransferUsedMb: transferUsed);
+        return new LinodeMetrics(CpuSample: cpu?[1], TransferUsedBytes: transferUsed);
     }
 
     /// <summary>Maps one plan, or nothing for one carrying no identifier or out of stock in this region.</summary>
@@ -63,10 +63,10 @@ internal static class LinodeWireMapper
         }
 
         return new VirtualServerPlan(
-            Id: wire.Id,
+            Name: wire.Id,
             Cpu: wire.Vcpus,
             Ram: LinodeSizes.FromMegabytes(wire.Memory),
-            Storage: LinodeSizes.FromMegabytes(wire.Disk));
+            DiskBytes: LinodeSizes.FromMegabytes(wire.Disk));
     }
 
     /// <summary>Maps one image, or nothing for one a customer cannot pick.</summary>
