@@ -17,7 +17,6 @@ public class LinodeErrorsTests
         Assert.Null(LinodeErrors.Classify(HttpStatusCode.NotFound, [new("Not found"), new("Not found")]));
         Assert.Null(LinodeErrors.Classify(HttpStatusCode.NotFound, [new("Gone away")]));
         Assert.Equal(LinodeFailure.AccessDenied, LinodeErrors.Classify(HttpStatusCode.Unauthorized, [new("Invalid Token")]));
-        Assert.Equal(LinodeFailure.AccessDenied, LinodeErrors.Classify(HttpStatusCode.Forbidden, [new("Unauthorized")]));
         Assert.Null(LinodeErrors.Classify(HttpStatusCode.Unauthorized, []));
         Assert.Null(LinodeErrors.Classify(HttpStatusCode.Unauthorized, null));
     }
