@@ -82,6 +82,9 @@ public class LinodeOperationRulesTests
         Assert.Equal(PanelRefusalReason.UnknownOperatingSystem, (await Plugin.RebuildAsync(Row, good with { ImageId = " " }, Ct)).Reason);
         Assert.Equal(PanelRefusalReason.ValidationFailure, (await Plugin.RebuildAsync(Row, good with { SshPublicKey = "key" }, Ct)).Reason);
         Assert.Equal(PanelRefusalReason.UnknownOperatingSystem, (await Plugin.RebuildAsync(Row, good with { ImageId = "private/40211" }, Ct)).Reason);
+        var weak = await Plugin.RebuildAsync(Row, good with { RootPassword = "alllowercaseletters" }, Ct);
+        Assert.Equal((PanelOutcome.Refused, PanelRefusalReason.PasswordInvalid), (weak.Outcome, weak.Reason!.Value));
+        Assert.Equal(("running", null), (_rig.Instance(1001).Status, _rig.Instance(1001).RootPass));
         await Plugin.SuspendAsync(Row, PluginRig.Web, Ct);
         Assert.Equal(PanelRefusalReason.Suspended, (await Plugin.RebuildAsync(Row, good, Ct)).Reason);
         Assert.Equal("linode/debian12", _rig.Instance(1001).Image);

@@ -431,7 +431,7 @@ internal sealed class LinodeApiClient : ILinodeApi
             sshPublicKey is null ? null : new[] { sshPublicKey },
             Booted: BootAfterwards);
 
-        LinodeCall call = LinodeCall.Post("rebuild", LinodePaths.InstanceAction(id, "rebuild"), wire);
+        LinodeCall call = LinodeCall.Post("rebuild", LinodePaths.InstanceAction(id, "rebuild"), wire, new LinodeBadRequestMeaning(LinodeFailure.PasswordRejected, "root_pass"));
 
         LinodeResult sent = await _sender.SendAsync(call, ct);
         if (sent.Failure is { } failure)
