@@ -1,13 +1,13 @@
 namespace Renrelia.Hostpanel.Plugins.Linode.Infrastructure.Configuration;
 
 /// <summary>
-/// A.1.48: closed catalog of Linode Parameter + Action operation names.
+/// The closed catalog of Linode operation names, reads and actions.
 /// Centralizes the operation-name strings in one place for IDE navigation
 /// instead of scattering literals across the connector.
 /// </summary>
 public static class LinodeOperations
 {
-    // ----- Read (Parameter retrieval) operations -----
+    // ----- Read operations -----
     public const string GetInstance = "get instance";
     public const string FindInstances = "find instances";
     public const string ListInstances = "list instances";
@@ -24,7 +24,7 @@ public static class LinodeOperations
     public const string ListAvailability = "list plan availability";
     public const string ListImages = "list images";
 
-    // ----- Mutating (Action) operations -----
+    // ----- Mutating operations -----
     public const string CreateInstance = "create instance";
     /// <summary>
     /// Const values are compiled into every calling assembly, so changing one of these strings

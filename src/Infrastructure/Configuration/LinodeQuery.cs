@@ -1,7 +1,7 @@
 namespace Renrelia.Hostpanel.Plugins.Linode.Infrastructure.Configuration;
 
 /// <summary>
-/// A.1.50: Linode list-endpoint pagination + filtering helpers.
+/// Linode list-endpoint pagination + filtering helpers.
 /// Query-string keys + the X-Filter header that Linode treats specially.
 /// </summary>
 public static class LinodeQuery
