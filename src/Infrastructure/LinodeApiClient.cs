@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Hostpanel.Sdk.Plugins.VirtualServers;
@@ -297,15 +296,9 @@ internal sealed class LinodeApiClient : ILinodeApi
     {
         LinodePaging.TryReadPage(cursor, out int page);
         List<KeyValuePair<string, string>> query = new(capacity: 2);
-        // SetCount exposes two default slots. Both are written below, and any slot left unwritten
-        // would be sent as a default pair.
-        CollectionsMarshal.SetCount(query, 2);
-        Span<KeyValuePair<string, string>> reads = CollectionsMarshal.AsSpan(query);
-        int at = 0;
-        reads[at] = Pair("page", page.ToString(CultureInfo.InvariantCulture));
-        at++;
+        query.Add(Pair("page", page.ToString(CultureInfo.InvariantCulture)));
         // 100 items per page, so a catalogue of 250 rows takes three requests.
-        reads[at] = Pair("page_size", 100.ToString(CultureInfo.InvariantCulture));
+        query.Add(Pair("page_size", LinodePaging.PageSize.ToString(CultureInfo.InvariantCulture)));
         return query;
     }
 

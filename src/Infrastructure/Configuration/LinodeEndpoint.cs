@@ -19,7 +19,7 @@ public sealed class LinodeEndpoint
     private const int DefaultHttpsPort = 443;
     private const string ApiVersionPrefix = "/v4/";
 
-    private static readonly Uri ApiAddress = new UriBuilder(Uri.UriSchemeHttps, LinodeApiHostName, 443).Uri;
+    private static readonly Uri ApiAddress = new UriBuilder(Uri.UriSchemeHttps, LinodeApiHostName, DefaultHttpsPort).Uri;
 
     private readonly string _token;
 
