@@ -38,7 +38,7 @@ internal sealed class LinodeApiClient : ILinodeApi
 
     public async Task<LinodeResult<LinodeInstance>> GetInstanceAsync(long id, CancellationToken ct)
     {
-        LinodeCall call = LinodeCall.Get("get instance", LinodePaths.Instance(id));
+        LinodeCall call = LinodeCall.Get(LinodeOperations.GetInstance, LinodePaths.Instance(id));
 
         // The waiter's polling comes back through this method, so every poll is one of these GET
         // calls.
@@ -54,14 +54,14 @@ internal sealed class LinodeApiClient : ILinodeApi
     /// </summary>
     public async Task<LinodeResult<LinodeMetrics>> GetMetricsAsync(long id, CancellationToken ct)
     {
-        LinodeCall callStats = LinodeCall.Get("get stats", LinodePaths.InstanceAction(id, "stats"));
+        LinodeCall callStats = LinodeCall.Get(LinodeOperations.GetStats, LinodePaths.InstanceAction(id, LinodePaths.Stats));
         LinodeResult<LinodeStatsWire> stats = await _sender.SendAsync<LinodeStatsWire>(callStats, ct);
         if (stats.Failure is { } failure)
         {
             return LinodeResult<LinodeMetrics>.Fail(failure);
         }
 
-        LinodeCall callTransfer = LinodeCall.Get("get transfer", LinodePaths.InstanceAction(id, "transfer"));
+        LinodeCall callTransfer = LinodeCall.Get(LinodeOperations.GetTransfer, LinodePaths.InstanceAction(id, LinodePaths.Transfer));
         LinodeResult<LinodeTransferWire> transfer = await _sender.SendAsync<LinodeTransferWire>(callTransfer, ct);
         return transfer.Failure is { } gaveUp
             ? LinodeResult<LinodeMetrics>.Fail(gaveUp)
@@ -74,7 +74,7 @@ internal sealed class LinodeApiClient : ILinodeApi
     {
         LinodeLabelFilterWire filter = new(label);
         LinodeResult<IReadOnlyList<LinodeInstance>> read = await ReadAllAsync<LinodeInstanceWire, LinodeInstance>(
-            query => LinodeCall.Get("find instances", "linode/instances", query, filter),
+            query => LinodeCall.Get(LinodeOperations.FindInstances, LinodePaths.Instances, query, filter),
             LinodeWireMapper.ToInstance,
             ct);
 
@@ -88,7 +88,7 @@ internal sealed class LinodeApiClient : ILinodeApi
 
     public async Task<LinodeResult<LinodePage<LinodeInstance>>> ListInstancesAsync(string? cursor, CancellationToken ct)
     {
-        LinodeCall call = LinodeCall.Get("list instances", "linode/instances", PageQuery(cursor));
+        LinodeCall call = LinodeCall.Get(LinodeOperations.ListInstances, LinodePaths.Instances, PageQuery(cursor));
         LinodeResult<LinodePageWire<LinodeInstanceWire>> result = await _sender.SendAsync<LinodePageWire<LinodeInstanceWire>>(call, ct);
         return result.Failure is { } failure
             ? LinodeResult<LinodePage<LinodeInstance>>.Fail(failure)
@@ -122,7 +122,7 @@ internal sealed class LinodeApiClient : ILinodeApi
     public async Task<LinodeResult<IReadOnlyList<VirtualServerLocation>>> ListLocationsAsync(CancellationToken ct)
     {
         LinodeResult<IReadOnlyList<VirtualServerLocation>> regions = await ReadAllAsync<LinodeRegionWire, VirtualServerLocation>(
-            query => LinodeCall.Get("list regions", "regions", query),
+            query => LinodeCall.Get(LinodeOperations.ListRegions, LinodePaths.Regions, query),
             LinodeWireMapper.ToLocation,
             ct);
         if (regions.Failure is { } failure)
@@ -166,14 +166,14 @@ internal sealed class LinodeApiClient : ILinodeApi
         // Plans stay in wire form so the availability of each region can be applied to the same
         // catalogue.
         return ReadAllAsync<LinodeTypeWire, LinodeTypeWire>(
-            query => LinodeCall.Get("list plans", "linode/types", query),
+            query => LinodeCall.Get(LinodeOperations.ListPlans, LinodePaths.Types, query),
             wire => wire,
             ct);
     }
 
     private async Task<LinodeResult<HashSet<string>>> StockAsync(string region, CancellationToken ct)
     {
-        LinodeCall call = LinodeCall.Get("list plan availability", LinodePaths.RegionAvailability(region));
+        LinodeCall call = LinodeCall.Get(LinodeOperations.ListAvailability, LinodePaths.RegionAvailability(region));
         LinodeResult<List<LinodeAvailabilityWire>> result = await _sender.SendAsync<List<LinodeAvailabilityWire>>(call, ct);
         if (result.Failure == LinodeFailure.NotFound)
         {
@@ -215,7 +215,7 @@ internal sealed class LinodeApiClient : ILinodeApi
     public async Task<LinodeResult<IReadOnlyList<VirtualServerImage>>> ListImagesAsync(CancellationToken ct)
     {
         LinodeResult<IReadOnlyList<VirtualServerImage>> images = await ReadAllAsync<LinodeImageWire, VirtualServerImage>(
-            query => LinodeCall.Get("list images", "images", query),
+            query => LinodeCall.Get(LinodeOperations.ListImages, LinodePaths.Images, query),
             LinodeWireMapper.ToImage,
             ct);
 
@@ -296,9 +296,9 @@ internal sealed class LinodeApiClient : ILinodeApi
     {
         LinodePaging.TryReadPage(cursor, out int page);
         List<KeyValuePair<string, string>> query = new(capacity: 2);
-        query.Add(Pair("page", page.ToString(CultureInfo.InvariantCulture)));
+        query.Add(Pair(LinodeQuery.Page, page.ToString(CultureInfo.InvariantCulture)));
         // 100 items per page, so a catalogue of 250 rows takes three requests.
-        query.Add(Pair("page_size", LinodePaging.PageSize.ToString(CultureInfo.InvariantCulture)));
+        query.Add(Pair(LinodeQuery.PageSize, LinodePaging.PageSize.ToString(CultureInfo.InvariantCulture)));
         return query;
     }
 
@@ -324,7 +324,7 @@ internal sealed class LinodeApiClient : ILinodeApi
             BackupsEnabled: instance.Options.BackupsEnabled,
             Booted: instance.Options.Booted);
 
-        LinodeCall call = LinodeCall.Post("create instance", "linode/instances", wire);
+        LinodeCall call = LinodeCall.Post(LinodeOperations.CreateInstance, LinodePaths.Instances, wire);
 
         LinodeResult<LinodeInstanceWire> result = await _sender.SendAsync<LinodeInstanceWire>(call, ct);
         if (result.Failure is { } failure)
@@ -337,7 +337,7 @@ internal sealed class LinodeApiClient : ILinodeApi
         // The value returned is the polled instance, not the create response.
         return LinodeResult<LinodeInstance>.Accept(await _waiter.WaitForAsync(
             created.Id,
-            "create instance",
+            LinodeOperations.CreateInstance,
             current => instance.Options.Booted ? current.IsRunning : current.IsPoweredOff,
             LinodePolling.CreateWait,
             ct));
@@ -345,27 +345,27 @@ internal sealed class LinodeApiClient : ILinodeApi
 
     public Task<LinodeResult> BootAsync(long id, CancellationToken ct)
     {
-        LinodeCall call = LinodeCall.Post("boot", LinodePaths.InstanceAction(id, "boot"));
+        LinodeCall call = LinodeCall.Post(LinodeOperations.Boot, LinodePaths.InstanceAction(id, LinodePaths.Boot));
         // A send failure returns before any polling starts.
         return RunAsync(call, id, instance => instance.IsRunning, ct);
     }
 
     public Task<LinodeResult> ShutdownAsync(long id, CancellationToken ct)
     {
-        LinodeCall call = LinodeCall.Post("shutdown", LinodePaths.InstanceAction(id, "shutdown"));
+        LinodeCall call = LinodeCall.Post(LinodeOperations.Shutdown, LinodePaths.InstanceAction(id, LinodePaths.Shutdown));
         return RunAsync(call, id, instance => instance.IsPoweredOff, ct);
     }
 
     public Task<LinodeResult> RebootAsync(long id, CancellationToken ct)
     {
-        LinodeCall call = LinodeCall.Post("reboot", LinodePaths.InstanceAction(id, "reboot"));
+        LinodeCall call = LinodeCall.Post(LinodeOperations.Reboot, LinodePaths.InstanceAction(id, LinodePaths.Reboot));
         // Reboot returns as soon as the request is accepted and does not poll for the end state.
         return _sender.SendAsync(call, ct);
     }
 
     public async Task<LinodeResult> DeleteInstanceAsync(long id, CancellationToken ct)
     {
-        LinodeCall call = LinodeCall.Delete("delete instance", LinodePaths.Instance(id));
+        LinodeCall call = LinodeCall.Delete(LinodeOperations.DeleteInstance, LinodePaths.Instance(id));
 
         LinodeResult sent = await _sender.SendAsync(call, ct);
         if (sent.Failure is not null)
@@ -375,7 +375,7 @@ internal sealed class LinodeApiClient : ILinodeApi
 
         // Success is reported only after the instance stops being found, and the delete response
         // is what is returned.
-        await _waiter.WaitUntilGoneAsync(id, "delete instance", LinodePolling.ChangeWait, ct);
+        await _waiter.WaitUntilGoneAsync(id, LinodeOperations.DeleteInstance, LinodePolling.ChangeWait, ct);
         return sent;
     }
 
@@ -387,7 +387,7 @@ internal sealed class LinodeApiClient : ILinodeApi
     {
         // GrowDisks is always true, so the resize is asked to allow disk resizing as well.
         LinodeResizeWire wire = new(planId, AllowAutoDiskResize: GrowDisks);
-        LinodeCall call = LinodeCall.Post("resize", LinodePaths.InstanceAction(id, "resize"), wire);
+        LinodeCall call = LinodeCall.Post(LinodeOperations.Resize, LinodePaths.InstanceAction(id, LinodePaths.Resize), wire);
 
         LinodeResult sent = await _sender.SendAsync(call, ct);
         if (sent.Failure is { } failure)
@@ -424,7 +424,7 @@ internal sealed class LinodeApiClient : ILinodeApi
             sshPublicKey is null ? null : new[] { sshPublicKey },
             Booted: BootAfterwards);
 
-        LinodeCall call = LinodeCall.Post("rebuild", LinodePaths.InstanceAction(id, "rebuild"), wire, new LinodeBadRequestMeaning(LinodeFailure.PasswordRejected, "root_pass"));
+        LinodeCall call = LinodeCall.Post(LinodeOperations.Rebuild, LinodePaths.InstanceAction(id, LinodePaths.Rebuild), wire, new LinodeBadRequestMeaning(LinodeFailure.PasswordRejected, LinodeRootPassword.FieldName));
 
         LinodeResult sent = await _sender.SendAsync(call, ct);
         if (sent.Failure is { } failure)
@@ -449,10 +449,10 @@ internal sealed class LinodeApiClient : ILinodeApi
         // A bad request naming root_pass is reported as PasswordRejected instead of a generic
         // failure. No wait follows, because the result of the call is the whole outcome.
         LinodeCall call = LinodeCall.Post(
-            "reset root password",
-            LinodePaths.InstanceAction(id, "password"),
+            LinodeOperations.ResetPassword,
+            LinodePaths.InstanceAction(id, LinodePaths.Password),
             new LinodeRootPasswordWire(password.Value),
-            new LinodeBadRequestMeaning(LinodeFailure.PasswordRejected, "root_pass"));
+            new LinodeBadRequestMeaning(LinodeFailure.PasswordRejected, LinodeRootPassword.FieldName));
         return _sender.SendAsync(call, ct);
     }
 

@@ -284,7 +284,7 @@ internal sealed class LinodeSender
 
         if (call.Filter is { } filter)
         {
-            message.Headers.Add("X-Filter", filter);
+            message.Headers.Add(LinodeQuery.FilterHeader, filter);
         }
 
         if (call.Body is { } body)

@@ -91,7 +91,7 @@ internal static class LinodeWireMapper
     {
         // The status must be exactly "ok", and "Linodes" must appear with this exact case. A
         // region listing no capabilities is dropped.
-        if (wire.Id is not { } id || !LinodeRegions.IsValid(id) || string.IsNullOrWhiteSpace(wire.Label) || wire.Status != "ok" || wire.Capabilities?.Contains("Linodes", StringComparer.Ordinal) != true)
+        if (wire.Id is not { } id || !LinodeRegions.IsValid(id) || string.IsNullOrWhiteSpace(wire.Label) || wire.Status != LinodeRegionFacts.StatusOk || wire.Capabilities?.Contains(LinodeRegionFacts.InstancesCapability, StringComparer.Ordinal) != true)
         {
             return null;
         }

@@ -26,7 +26,7 @@ internal sealed class LinodeMarkStore(IPluginStore store) : ILinodeMarks
         if (present)
         {
             // The value is only a marker, because reads test for presence alone.
-            await store.SetAsync(key, "1", ct);
+            await store.SetAsync(key, LinodeMarkKeys.SetValue, ct);
             return;
         }
 
