@@ -26,15 +26,15 @@ namespace Renrelia.Hostpanel.Plugins.Linode.Application; internal sealed class L
         // A label already in use means an earlier attempt or a name held by someone else. It is
         // checked before plan and image lookups so a retry returns early.
         LinodeResult<IReadOnlyList<LinodeInstance>> earlier=await api.FindInstancesByLabelAsync(context.Name,ct);
-        if(earlier.Failure is {} gone) return Refused(LinodeErrors.ToRefusal(gone));
+        if(earlier.Failure is {} searchFailure) return Refused(LinodeErrors.ToRefusal(searchFailure));
         // Only reached with one or more holders, so EarlierAttempt never sees an empty list.
         if(earlier.Value.Count>0) return EarlierAttempt(earlier.Value,context.Service.ServiceId);
         // NotFound means the plan is not offered in this region, so it maps to UnknownPackage.
         // Other failures go through the general mapping.
-        if((await api.FindPlanAsync(region,context.Plan.Name,ct)).Failure is {} fit) return fit==LinodeFailure.NotFound?Refused(PanelRefusalReason.UnknownPackage):Refused(LinodeErrors.ToRefusal(fit));
+        if((await api.FindPlanAsync(region,context.Plan.Name,ct)).Failure is {} planFailure) return planFailure==LinodeFailure.NotFound?Refused(PanelRefusalReason.UnknownPackage):Refused(LinodeErrors.ToRefusal(planFailure));
         if((await api.FindImageAsync(context.ImageId,ct)).Failure is {} missing) return missing==LinodeFailure.NotFound?Refused(PanelRefusalReason.UnknownOperatingSystem):Refused(LinodeErrors.ToRefusal(missing));
         LinodeResult<LinodeInstance> created=await api.CreateInstanceAsync(new LinodeNewInstance(context.Name,region,context.Plan.Name,context.ImageId,context.Service.ServiceId,context.SshPublicKey,password,options),ct);
-        if(created.Failure is {} no) return Refused(LinodeErrors.ToRefusal(no));
+        if(created.Failure is {} createFailure) return Refused(LinodeErrors.ToRefusal(createFailure));
         _logger.LogInformation("Linode instance created for service {ServiceId}.",context.Service.ServiceId);
         return ValueResult<VirtualServerInstance,PanelRefusalReason>.Done(Described(created.Value));
     }
@@ -61,7 +61,7 @@ namespace Renrelia.Hostpanel.Plugins.Linode.Application; internal sealed class L
         // Checked only after the local input checks and before any call that changes the instance.
         LinodeInstanceAccess.RequireSettled(instance);
         if((await api.FindImageAsync(context.ImageId,ct)).Failure is {} missing) return missing==LinodeFailure.NotFound?ValueResult<VirtualServerRootPassword,PanelRefusalReason>.Refused(PanelRefusalReason.UnknownOperatingSystem):LinodeInstanceAccess.ValueFor<VirtualServerRootPassword>(missing);
-        if((await api.RebuildAsync(instance.Id,context.ImageId,password,context.SshPublicKey,ct)).Failure is {} no) return LinodeInstanceAccess.ValueFor<VirtualServerRootPassword>(no);
+        if((await api.RebuildAsync(instance.Id,context.ImageId,password,context.SshPublicKey,ct)).Failure is {} rebuildFailure) return LinodeInstanceAccess.ValueFor<VirtualServerRootPassword>(rebuildFailure);
         _logger.LogInformation("Linode instance of service {ServiceId} rebuilt.",context.Service.ServiceId);
         // The password is not sent back, so the result carries null.
         return ValueResult<VirtualServerRootPassword,PanelRefusalReason>.Done(new VirtualServerRootPassword(null));

@@ -64,7 +64,7 @@ namespace Renrelia.Hostpanel.Plugins.Linode.Application; internal sealed class L
         // On failure the server is restored, but the resize failure is what gets reported.
         if((await api.ResizeAsync(instance.Id,plan,awaitingPowerOn,ct)).Failure is {} notMoved){ await LinodeRunningMark.RestoreAsync(api,_marks,instance.Id,ct); return LinodeInstanceAccess.ActionFor(notMoved); }
         // After a successful resize, a failed restore is reported even though the plan changed.
-        return await LinodeRunningMark.RestoreAsync(api,_marks,instance.Id,ct) is {} oldSizeRestarted?LinodeInstanceAccess.ActionFor(oldSizeRestarted):null;
+        return await LinodeRunningMark.RestoreAsync(api,_marks,instance.Id,ct) is {} notRestored?LinodeInstanceAccess.ActionFor(notRestored):null;
     }
     private async Task<LinodeFailure?> SetPasswordAsync(ILinodeApi api, LinodeInstance instance, LinodeRootPassword password, CancellationToken ct)
     {

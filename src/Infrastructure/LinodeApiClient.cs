@@ -63,8 +63,8 @@ internal sealed class LinodeApiClient : ILinodeApi
 
         LinodeCall callTransfer = LinodeCall.Get(LinodeOperations.GetTransfer, LinodePaths.InstanceAction(id, LinodePaths.Transfer));
         LinodeResult<LinodeTransferWire> transfer = await _sender.SendAsync<LinodeTransferWire>(callTransfer, ct);
-        return transfer.Failure is { } gaveUp
-            ? LinodeResult<LinodeMetrics>.Fail(gaveUp)
+        return transfer.Failure is { } transferFailure
+            ? LinodeResult<LinodeMetrics>.Fail(transferFailure)
             : LinodeResult<LinodeMetrics>.Accept(LinodeWireMapper.ToMetrics(stats.Value!, transfer.Value!));
     }
 
@@ -114,8 +114,8 @@ internal sealed class LinodeApiClient : ILinodeApi
         }
 
         LinodeResult<IReadOnlyList<LinodeTypeWire>> types = await ReadPlansAsync(ct);
-        return types.Failure is { } missing
-            ? LinodeResult<IReadOnlyList<VirtualServerPlan>>.Fail(missing)
+        return types.Failure is { } plansFailure
+            ? LinodeResult<IReadOnlyList<VirtualServerPlan>>.Fail(plansFailure)
             : LinodeResult<IReadOnlyList<VirtualServerPlan>>.Accept(InStock(types.Value!, stock.Value!));
     }
 
@@ -140,18 +140,18 @@ internal sealed class LinodeApiClient : ILinodeApi
         // The plan catalogue is read once and shared by every region. After that, each region
         // costs one availability call, and any single failure fails the whole list.
         LinodeResult<IReadOnlyList<LinodeTypeWire>> plans = await ReadPlansAsync(ct);
-        if (plans.Failure is { } gaveUp)
+        if (plans.Failure is { } plansFailure)
         {
-            return LinodeResult<IReadOnlyList<VirtualServerLocation>>.Fail(gaveUp);
+            return LinodeResult<IReadOnlyList<VirtualServerLocation>>.Fail(plansFailure);
         }
 
         List<VirtualServerLocation> locations = new(unique.Count);
         foreach (VirtualServerLocation location in unique)
         {
             LinodeResult<HashSet<string>> stock = await StockAsync(location.Id, ct);
-            if (stock.Failure is { } missing)
+            if (stock.Failure is { } stockFailure)
             {
-                return LinodeResult<IReadOnlyList<VirtualServerLocation>>.Fail(missing);
+                return LinodeResult<IReadOnlyList<VirtualServerLocation>>.Fail(stockFailure);
             }
 
             List<string> available = InStock(plans.Value!, stock.Value!).Select(plan => plan.Name).ToList();
